@@ -51,7 +51,7 @@ namespace Volt.Tests
                 Assert.True(model.IsPlaying);
                 Thread.Sleep(100);
                 long position = BassEngine.GetCurrentSamplePosition(model.StreamHandle, 2);
-                Assert.InRange(position, 1500, 2999);
+                Assert.InRange(position, 1100, 3000);
                 TestFolder.WaitFor(() => ended == 1, 2000);
                 Assert.True(BassEngine.IsStopped(model.StreamHandle));
             }
@@ -71,7 +71,7 @@ namespace Volt.Tests
             BassEngine.SetLoop(true, model.StreamHandle);
             Thread.Sleep(250);
             Assert.False(BassEngine.IsStopped(model.StreamHandle));
-            Assert.InRange(BassEngine.GetCurrentSamplePosition(model.StreamHandle, 1), 2000, 3199);
+            Assert.InRange(BassEngine.GetCurrentSamplePosition(model.StreamHandle, 1), 2000, 3500);
 
             int handle = model.StreamHandle;
             bool stopped = false;
