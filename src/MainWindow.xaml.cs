@@ -1025,6 +1025,7 @@ namespace Volt
             CommandBindings.Add(new CommandBinding(cmdScrollIntoPlayingFile, Command_ScrollIntoPlayingFile));
             CommandBindings.Add(new CommandBinding(cmdScrollIntoReferenceFile, Command_ScrollIntoReferenceFile));
             CommandBindings.Add(new CommandBinding(cmdReload, Command_Reload));
+            CommandBindings.Add(new CommandBinding(cmdReloadAll, Command_ReloadAll));
 
             CommandBindings.Add(new CommandBinding(cmdIncreaseGain, Command_IncreaseGain));
             CommandBindings.Add(new CommandBinding(cmdDecreaseGain, Command_DecreaseGain));
