@@ -52,6 +52,8 @@ namespace Volt.Tests
                 Thread.Sleep(100);
                 long position = BassEngine.GetCurrentSamplePosition(model.StreamHandle, 2);
                 Assert.InRange(position, 1100, 3000);
+                BassEngine.SetCurrentSamplePosition(model.StreamHandle, 2800, 2);
+                Assert.InRange(BassEngine.GetCurrentSamplePosition(model.StreamHandle, 2), 2800, 3000);
                 TestFolder.WaitFor(() => ended == 1, 2000);
                 Assert.True(BassEngine.IsStopped(model.StreamHandle));
             }

@@ -283,7 +283,7 @@ namespace WpfLibrary.Components
             var thread = new Thread(() =>
             {
                 bool success = EncodeFile(format, bitrate, filename, output, gainRatio, envelopeData, compressRate, cancelled);
-                if (cancelled() || !success)
+                if ((cancelled() || !success) && File.Exists(output))
                     File.Delete(output);
                 if (cancelled())
                     return;
