@@ -34,7 +34,8 @@ namespace WpfLibrary.Components
         static float _masterGain = 1.0f;
         static bool _isLoop = false;
         static int _playingHandle = 0;
-        static long _playStartByte = 0;
+        static long _playStartSample = 0;
+        static int _playChannels = 0;
         static GainDsp _playDsp;
         static readonly SYNCPROC _endSync = PlayRangeEnd;
         static volatile bool _isEncodeing = false;
@@ -168,13 +169,13 @@ namespace WpfLibrary.Components
             if (handle == 0)
                 return 0;
 
-            int frameBytes = Bass.BASS_ChannelGetInfo(handle).chans * 4;
-            _playStartByte = model.PlayStartSample * frameBytes;
-            _playDsp = new GainDsp(() => model.GainRatio, () => model.EnvelopeData, model.CompressRate, frameBytes / 4, model.PlayStartSample);
-            Bass.BASS_ChannelSetPosition(handle, _playStartByte);
-            Bass.BASS_ChannelSetDSP(handle, _playDsp.Proc, IntPtr.Zero, 0);
-            Bass.BASS_ChannelSetSync(handle, BASSSync.BASS_SYNC_POS, model.PlayEndSample * frameBytes, _endSync, IntPtr.Zero);
+            _playChannels = Bass.BASS_ChannelGetInfo(handle).chans;
+            _playStartSample = model.PlayStartSample;
+            _playDsp = new GainDsp(() => model.GainRatio, () => model.EnvelopeData, model.CompressRate, _playChannels, _playStartSample);
             _playingHandle = handle;
+            SetCurrentSamplePosition(handle, _playStartSample, _playChannels);
+            Bass.BASS_ChannelSetDSP(handle, _playDsp.Proc, IntPtr.Zero, 0);
+            Bass.BASS_ChannelSetSync(handle, BASSSync.BASS_SYNC_POS, model.PlayEndSample * _playChannels * 4, _endSync, IntPtr.Zero);
             Bass.BASS_ChannelPlay(handle, false);
 
             if (PlayStart != null)
@@ -189,8 +190,7 @@ namespace WpfLibrary.Components
         {
             if ((Bass.BASS_ChannelFlags(channel, 0, 0) & BASSFlag.BASS_SAMPLE_LOOP) != 0)
             {
-                Bass.BASS_ChannelSetPosition(channel, _playStartByte);
-                _playDsp.Frame = _playStartByte / Bass.BASS_ChannelGetInfo(channel).chans / 4;
+                SetCurrentSamplePosition(channel, _playStartSample, _playChannels);
                 return;
             }
 

@@ -354,11 +354,14 @@ namespace WpfLibrary.Models
         bool ReadCache(FileInfo info, out float[] columnMin, out float[] columnMax)
         {
             columnMin = columnMax = null;
-            if (!Config.UseCache || string.IsNullOrEmpty(Config.CacheDirectory) || !File.Exists(CachePath))
+            if (!Config.UseCache || string.IsNullOrEmpty(Config.CacheDirectory))
+                return false;
+            string cachePath = CachePath;
+            if (!File.Exists(cachePath))
                 return false;
             try
             {
-                using (var reader = new BinaryReader(File.OpenRead(CachePath)))
+                using (var reader = new BinaryReader(File.OpenRead(cachePath)))
                 {
                     if (reader.ReadInt64() != info.Length || reader.ReadInt64() != info.LastWriteTimeUtc.Ticks || reader.ReadSingle() != Config.SilenceLevel)
                         return false;
