@@ -25,25 +25,34 @@ namespace Volt.Tests
         }
 
         /// <summary>
-        /// Interleaved samples as 8, 16 or 24-bit PCM; loop, if given, as a smpl chunk (start, last).
+        /// Interleaved samples as 8, 16 or 24-bit PCM; loop, if given, as a smpl chunk (start, last);
+        /// extensible: a WAVE_FORMAT_EXTENSIBLE header with the PCM sub-format.
         /// </summary>
-        public string Wav(string name, int rate, int channels, float[] samples, int bits = 16, uint[] loop = null)
+        public string Wav(string name, int rate, int channels, float[] samples, int bits = 16, uint[] loop = null, bool extensible = false)
         {
             string path = File(name);
             using (var writer = new BinaryWriter(System.IO.File.Create(path)))
             {
                 int dataBytes = samples.Length * bits / 8;
                 int smplBytes = loop == null ? 0 : 8 + 60;
+                int extraBytes = extensible ? 24 : 0;
                 writer.Write("RIFF".ToCharArray());
-                writer.Write(4 + 24 + 8 + dataBytes + smplBytes);
+                writer.Write(4 + 24 + extraBytes + 8 + dataBytes + smplBytes);
                 writer.Write("WAVEfmt ".ToCharArray());
-                writer.Write(16);
-                writer.Write((short)1);
+                writer.Write(16 + extraBytes);
+                writer.Write(extensible ? unchecked((short)0xFFFE) : (short)1);
                 writer.Write((short)channels);
                 writer.Write(rate);
                 writer.Write(rate * channels * bits / 8);
                 writer.Write((short)(channels * bits / 8));
                 writer.Write((short)bits);
+                if (extensible)
+                {
+                    writer.Write((short)22);
+                    writer.Write((short)bits);
+                    writer.Write(0);
+                    writer.Write(new Guid("00000001-0000-0010-8000-00aa00389b71").ToByteArray());
+                }
                 writer.Write("data".ToCharArray());
                 writer.Write(dataBytes);
                 foreach (float sample in samples)

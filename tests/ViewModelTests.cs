@@ -76,6 +76,19 @@ namespace Volt.Tests
         }
 
         [Fact]
+        public void ExtensibleWavIsReadBySubFormat()
+        {
+            _viewModel.AddSource(new[] { _folder.Wav("x.wav", 48000, 1, TestFolder.Level(1, 4800, 0, 0.25f), 24, extensible: true) });
+            WaitOpened(1);
+            SourceDataModel model = _viewModel.Models[0];
+            Assert.False(model.IsError);
+            Assert.Equal(48000, model.Rate);
+            Assert.Equal("Mono", model.ChannelText);
+            Assert.Equal(24, model.Bit);
+            Assert.Equal(0.25f, model.Peak, 4);
+        }
+
+        [Fact]
         public void UnreadableFileIsAnErrorRowAndDoesNotPlay()
         {
             File.WriteAllText(_folder.File("bad.wav"), "no sound");

@@ -232,8 +232,14 @@ namespace Un4seen.Bass
                         info.freq = reader.WaveFormat.SampleRate;
                         info.chans = reader.WaveFormat.Channels;
                         info.origres = reader.WaveFormat.BitsPerSample;
-                        ISampleProvider provider = reader.ToSampleProvider();
-                        while ((read = provider.Read(buffer, 0, buffer.Length)) > 0)
+                        // WAVE_FORMAT_EXTENSIBLE: decoded by its sub-format, whose tag leads the GUID in the extra data.
+                        WaveFormat format = reader.WaveFormat;
+                        if (format.Encoding == WaveFormatEncoding.Extensible)
+                            format = WaveFormat.CreateCustomFormat((WaveFormatEncoding)BitConverter.ToUInt16(((WaveFormatExtraData)format).ExtraData, 6),
+                                format.SampleRate, format.Channels, format.AverageBytesPerSecond, format.BlockAlign, format.BitsPerSample);
+                        ISampleProvider provider = new RawSourceWaveStream(reader, format).ToSampleProvider();
+                        // The reader takes whole frames only.
+                        while ((read = provider.Read(buffer, 0, buffer.Length - buffer.Length % info.chans)) > 0)
                             samples.AddRange(new ArraySegment<float>(buffer, 0, read));
                     }
                 }
