@@ -727,8 +727,10 @@ namespace Volt
                 return false;
 
             // The current list goes through Command_Close first, which may ask about unsaved
-            // edits.
+            // edits. When they remain (the user declined), nothing is loaded.
             Command_Close(this, null);
+            if (_viewModel.IsEdited)
+                return false;
 
             Cursor = Cursors.Wait;
 
