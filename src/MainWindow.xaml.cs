@@ -963,6 +963,8 @@ namespace Volt
             mnDecreaseGainSmall.Command = cmdDecreaseGainSmall;
             mnMaxGain.Command = cmdMaxGain;
             mnResetGain.Command = cmdResetGain;
+            mnMaxGainAll.Command = cmdMaxGainAll;
+            mnResetGainAll.Command = cmdResetGainAll;
             mnFlatRMS.Command = cmdFlatRMS;
             mnEnvelopeEditMode.Command = cmdEnvelopeEditMode;
             mnResetEnvelope.Command = cmdResetEnvelope;
@@ -1035,8 +1037,6 @@ namespace Volt
             CommandBindings.Add(new CommandBinding(cmdDecreaseGainSmall, Command_DecreaseGainSmall));
             CommandBindings.Add(new CommandBinding(cmdMaxGain, Command_MaxGain));
             CommandBindings.Add(new CommandBinding(cmdResetGain, Command_ResetGain));
-            // Max-gain-all and reset-gain-all have bindings but no gesture or menu item here, so
-            // they run only if something else raises them.
             CommandBindings.Add(new CommandBinding(cmdMaxGainAll, Command_MaxGainAll));
             CommandBindings.Add(new CommandBinding(cmdResetGainAll, Command_ResetGainAll));
             CommandBindings.Add(new CommandBinding(cmdFlatRMS, Command_FlatRMS));
