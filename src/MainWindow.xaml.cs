@@ -174,6 +174,7 @@ namespace Volt
                     {
                         Config.FilenameHeaderWidth = Utility.ParseDoubleElement(element, "FilenameHeaderWidth", Config.FilenameHeaderWidth);
                         Config.TimeHeaderWidth = Utility.ParseDoubleElement(element, "TimeHeaderWidth", Config.TimeHeaderWidth);
+                        Config.ChannelHeaderWidth = Utility.ParseDoubleElement(element, "ChannelHeaderWidth", Config.ChannelHeaderWidth);
                         Config.BitHeaderWidth = Utility.ParseDoubleElement(element, "BitHeaderWidth", Config.BitHeaderWidth);
                         Config.RateHeaderWidth = Utility.ParseDoubleElement(element, "RateHeaderWidth", Config.RateHeaderWidth);
                         Config.PlayStartHeaderWidth = Utility.ParseDoubleElement(element, "PlayStartHeaderWidth", Config.PlayStartHeaderWidth);
@@ -182,6 +183,7 @@ namespace Volt
                         Config.GainHeaderWidth = Utility.ParseDoubleElement(element, "GainHeaderWidth", Config.GainHeaderWidth);
 
                         Config.TimeHeaderVisible = Utility.ParseBoolElement(element, "TimeHeaderVisible", Config.TimeHeaderVisible);
+                        Config.ChannelHeaderVisible = Utility.ParseBoolElement(element, "ChannelHeaderVisible", Config.ChannelHeaderVisible);
                         Config.BitHeaderVisible = Utility.ParseBoolElement(element, "BitHeaderVisible", Config.BitHeaderVisible);
                         Config.RateHeaderVisible = Utility.ParseBoolElement(element, "RateHeaderVisible", Config.RateHeaderVisible);
                         Config.RMSHeaderVisible = Utility.ParseBoolElement(element, "RMSHeaderVisible", Config.RMSHeaderVisible);
@@ -244,16 +246,17 @@ namespace Volt
             System.Xml.Linq.XElement windowElement = new System.Xml.Linq.XElement("Window");
             windowElement.Add(new System.Xml.Linq.XElement("Top", Top));
             windowElement.Add(new System.Xml.Linq.XElement("Left", Left));
-            // ActualWidth and ActualHeight are the rendered size, so a maximized window saves its
-            // maximized dimensions along with IsMaximized.
-            windowElement.Add(new System.Xml.Linq.XElement("Width", ActualWidth));
-            windowElement.Add(new System.Xml.Linq.XElement("Height", ActualHeight));
+            // ActualWidth and ActualHeight are the rendered size. A maximized window saves Width and
+            // Height instead, its normal size, along with IsMaximized.
+            windowElement.Add(new System.Xml.Linq.XElement("Width", WindowState == WindowState.Maximized ? Width : ActualWidth));
+            windowElement.Add(new System.Xml.Linq.XElement("Height", WindowState == WindowState.Maximized ? Height : ActualHeight));
             windowElement.Add(new System.Xml.Linq.XElement("IsMaximized", (WindowState == WindowState.Maximized)));
             document.Root.Add(windowElement);
 
             System.Xml.Linq.XElement viewElement = new System.Xml.Linq.XElement("View");
             viewElement.Add(new System.Xml.Linq.XElement("FilenameHeaderWidth", Config.FilenameHeaderWidth));
             viewElement.Add(new System.Xml.Linq.XElement("TimeHeaderWidth", Config.TimeHeaderWidth));
+            viewElement.Add(new System.Xml.Linq.XElement("ChannelHeaderWidth", Config.ChannelHeaderWidth));
             viewElement.Add(new System.Xml.Linq.XElement("BitHeaderWidth", Config.BitHeaderWidth));
             viewElement.Add(new System.Xml.Linq.XElement("RateHeaderWidth", Config.RateHeaderWidth));
             viewElement.Add(new System.Xml.Linq.XElement("PlayStartHeaderWidth", Config.PlayStartHeaderWidth));
@@ -262,6 +265,7 @@ namespace Volt
             viewElement.Add(new System.Xml.Linq.XElement("GainHeaderWidth", Config.GainHeaderWidth));
 
             viewElement.Add(new System.Xml.Linq.XElement("TimeHeaderVisible", Config.TimeHeaderVisible));
+            viewElement.Add(new System.Xml.Linq.XElement("ChannelHeaderVisible", Config.ChannelHeaderVisible));
             viewElement.Add(new System.Xml.Linq.XElement("BitHeaderVisible", Config.BitHeaderVisible));
             viewElement.Add(new System.Xml.Linq.XElement("RateHeaderVisible", Config.RateHeaderVisible));
             viewElement.Add(new System.Xml.Linq.XElement("PlayStartHeaderVisible", Config.PlayStartHeaderVisible));
@@ -504,9 +508,7 @@ namespace Volt
                 channelColumn.CellTemplate = new DataTemplate();
                 channelColumn.CellTemplate.VisualTree = channelElment;
                 channelColumn.CellTemplate.DataType = typeof(SourceDataModel);
-                // The Japanese comment marks this Time width as placed here on purpose, so it
-                // should be left as it is.
-                channelColumn.Width = Config.TimeHeaderWidth; // 意図的にこの位置に入れてる
+                channelColumn.Width = Config.ChannelHeaderWidth; // 意図的にこの位置に入れてる
 
                 GridViewColumnHeader channelHeader = new GridViewColumnHeader();
                 SetHeaderContent(channelHeader, Config.ChannelHeaderText, SourceDataModelCollection.SortKey.Channel);
@@ -838,14 +840,16 @@ namespace Volt
                 sourceListView.SelectedItems.Add(model);
             }
 
-            // The container is looked up only after ScrollIntoView, because a virtualized row may
-            // have no container until it is brought into view.
+            // The container is looked up only after ScrollIntoView and UpdateLayout, because a
+            // virtualized row has no container until layout has brought it into view.
             if (sourceListView.SelectedItem != null)
             {
                 sourceListView.ScrollIntoView(sourceListView.SelectedItem);
+                sourceListView.UpdateLayout();
 
                 ListBoxItem item = (ListBoxItem)sourceListView.ItemContainerGenerator.ContainerFromItem(sourceListView.SelectedItem);
-                item.Focus();
+                if (item != null)
+                    item.Focus();
             }
         }
 
@@ -1453,11 +1457,13 @@ namespace Volt
                 sourceListView.SelectedItems.Clear();
                 sourceListView.SelectedItem = _viewModel.PlayingModel;
                 sourceListView.ScrollIntoView(_viewModel.PlayingModel);
+                sourceListView.UpdateLayout();
 
-                // The container is looked up after ScrollIntoView so that a virtualized row has
-                // been created.
+                // The container is looked up after ScrollIntoView and UpdateLayout so that a
+                // virtualized row has been created.
                 ListBoxItem item = (ListBoxItem)sourceListView.ItemContainerGenerator.ContainerFromItem(sourceListView.SelectedItem);
-                item.Focus();
+                if (item != null)
+                    item.Focus();
             }
         }
 
@@ -1470,9 +1476,11 @@ namespace Volt
                 sourceListView.SelectedItems.Clear();
                 sourceListView.SelectedItem = referenceModel;
                 sourceListView.ScrollIntoView(referenceModel);
+                sourceListView.UpdateLayout();
 
                 ListBoxItem item = (ListBoxItem)sourceListView.ItemContainerGenerator.ContainerFromItem(sourceListView.SelectedItem);
-                item.Focus();
+                if (item != null)
+                    item.Focus();
             }
         }
 
@@ -1821,7 +1829,11 @@ namespace Volt
             SourceDataModel.Config.CacheDirectory = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(Environment.GetCommandLineArgs()[0]), "cache");
             if (!Directory.Exists(SourceDataModel.Config.CacheDirectory))
             {
-                if (Directory.CreateDirectory(SourceDataModel.Config.CacheDirectory) == null)
+                try
+                {
+                    Directory.CreateDirectory(SourceDataModel.Config.CacheDirectory);
+                }
+                catch (Exception)
                 {
                     MessageBox.Show("Cannot create cache directory.");
                     SourceDataModel.Config.UseCache = false;
@@ -2388,9 +2400,11 @@ namespace Volt
             {
                 sourceListView.SelectedIndex = 0;
                 sourceListView.ScrollIntoView(sourceListView.SelectedItem);
+                sourceListView.UpdateLayout();
 
                 ListBoxItem item = (ListBoxItem)sourceListView.ItemContainerGenerator.ContainerFromItem(sourceListView.SelectedItem);
-                item.Focus();
+                if (item != null)
+                    item.Focus();
 
                 e.Handled = true;
             }
@@ -2398,9 +2412,11 @@ namespace Volt
             {
                 sourceListView.SelectedIndex = sourceListView.Items.Count - 1;
                 sourceListView.ScrollIntoView(sourceListView.SelectedItem);
+                sourceListView.UpdateLayout();
 
                 ListBoxItem item = (ListBoxItem)sourceListView.ItemContainerGenerator.ContainerFromItem(sourceListView.SelectedItem);
-                item.Focus();
+                if (item != null)
+                    item.Focus();
                 
                 e.Handled = true;
             }
