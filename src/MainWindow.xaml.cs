@@ -1165,7 +1165,7 @@ namespace Volt
             // leaves the list, playback and decoding untouched.
             if (_viewModel.IsEdited)
             {
-                string filename = System.IO.Path.ChangeExtension(System.IO.Path.GetFileName(_voltFilename), null); ;
+                string filename = System.IO.Path.ChangeExtension(System.IO.Path.GetFileName(_voltFilename), null);
                 if (filename == string.Empty)
                     filename = "(Untitled)";
 
@@ -1867,7 +1867,7 @@ namespace Volt
         {
             if (_viewModel.IsEdited)
             {
-                string filename = System.IO.Path.ChangeExtension(System.IO.Path.GetFileName(_voltFilename), null); ;
+                string filename = System.IO.Path.ChangeExtension(System.IO.Path.GetFileName(_voltFilename), null);
                 if (filename == string.Empty)
                     filename = "(Untitled)";
 
