@@ -1322,13 +1322,13 @@ namespace Volt
             window.gainIntervalSmallTextBox.Value = Config.GainChangeSmallInterval;
             window.envelopeEditPenSizeTextBox.Value = WaveControl.Config.EnvelopePenSize;
             // The dialog shows the envelope speed multiplied by 100, so a stored 0.05 appears as
-            // 5. Line 1469 divides by 100 on the way back.
+            // 5. It is divided by 100 again when the dialog is confirmed.
             window.envelopeEditSpeedTextBox.Value = WaveControl.Config.EnvelopeGainChangeInterval * 100;
 
             window.useCacheCheckBox.IsChecked = SourceDataModel.Config.UseCache;
             window.cacheClearTextBox.Value = Config.CacheClearDays;
-            // The silence level is stored as a linear gain but shown and edited in decibels. Line
-            // 1481 converts the typed value back with GetGain.
+            // The silence level is stored as a linear gain but shown and edited in decibels. The
+            // typed value is converted back with GetGain when the dialog is confirmed.
             window.silenceLevelTextBox.Value = Utility.GetDecibel(SourceDataModel.Config.SilenceLevel);
 
             window.externalAppTextBox.Text = Config.ExternalApplication;
