@@ -1842,11 +1842,9 @@ namespace Volt
 
             if (Directory.Exists(SourceDataModel.Config.CacheDirectory))
             {
-                // Files whose last write time is older than CacheClearDays are deleted. One day is
-                // 10,000,000 ticks × 86,400 s = 864,000,000,000 ticks, so the default of 10 days
-                // reaches back 8,640,000,000,000 ticks. A value of 0 removes every cache file on
-                // each start.
-                long time = DateTime.Now.Ticks - Config.CacheClearDays * 10000000L * 60 * 60 * 24;
+                // Files whose last write time is older than CacheClearDays are deleted. A value of
+                // 0 removes every cache file on each start.
+                long time = DateTime.Now.Ticks - Config.CacheClearDays * TimeSpan.TicksPerDay;
                 string[] files = Directory.GetFiles(SourceDataModel.Config.CacheDirectory,"*.vch");
                 foreach (string file in files)
                 {
